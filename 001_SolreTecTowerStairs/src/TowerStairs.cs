@@ -3,7 +3,6 @@ using Jotunn;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using BepInEx.Configuration;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

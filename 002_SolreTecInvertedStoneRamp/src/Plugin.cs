@@ -42,7 +42,7 @@ public sealed class Plugin : BaseUnityPlugin {
             // remaining indices valid.
             for (int i = root.transform.childCount - 1; i >= 0; i--)
                 Object.DestroyImmediate(root.transform.GetChild(i).gameObject);
-            foreach (Collider collider in root.GetComponents<Collider>()) Object.DestroyImmediate(collider);
+            foreach (Collider oldCollider in root.GetComponents<Collider>()) Object.DestroyImmediate(oldCollider);
             foreach (Renderer renderer in root.GetComponents<Renderer>()) Object.DestroyImmediate(renderer);
             foreach (MeshFilter meshFilter in root.GetComponents<MeshFilter>()) Object.DestroyImmediate(meshFilter);
             // The mesh is built in local units of 2 x 1 x 1, so the wall's own rotation and scale

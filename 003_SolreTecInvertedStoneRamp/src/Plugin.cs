@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using BepInEx;
-using BepInEx.Configuration;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
@@ -45,7 +44,7 @@ namespace SolreTec.InvertedStoneRamp
                 // Goes backwards because each destroy shifts the remaining child indices.
                 // DestroyImmediate makes the wall's parts disappear before the new ones are added.
                 for (int i = prefab.transform.childCount - 1; i >= 0; i--) DestroyImmediate(prefab.transform.GetChild(i).gameObject);
-                foreach (Collider collider in prefab.GetComponents<Collider>()) DestroyImmediate(collider);
+                foreach (Collider oldCollider in prefab.GetComponents<Collider>()) DestroyImmediate(oldCollider);
                 foreach (Renderer renderer in prefab.GetComponents<Renderer>()) DestroyImmediate(renderer);
                 foreach (MeshFilter filter in prefab.GetComponents<MeshFilter>()) DestroyImmediate(filter);
                 // Clears the wall's transform so the wedge mesh coordinates apply as they stand.
