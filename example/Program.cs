@@ -50,12 +50,12 @@ public static class Program
     /// <summary>The game's prefabs that the plug-ins clone, each with its wear states, piece and root collider.</summary>
     public static GameObject[] VanillaPrefabs()
     {
-        GameObject beam = Prefab("wood_beam_1", Box(.2f, .2f, .5f), "woodbeam");
-        // The beam's model is moved, turned and stretched on a child of its own.
+        GameObject beam = Prefab("wood_beam_1", Box(1, 1, 1), "woodbeam");
+        // The beam's model is a cube that its own child stretches into a 2 m beam along z, turns onto x and moves.
         Transform model = beam.GetComponent<WearNTear>().m_new.transform.GetChild(0);
-        model.localPosition = new Vector3(.5f, .1f, 0);
+        model.localPosition = new Vector3(1, .1f, 0);
         model.localRotation = Quaternion.LookRotation(Vector3.right);
-        model.localScale = new Vector3(1, 1, 2);
+        model.localScale = new Vector3(.2f, .2f, 2);
         return new[]
         {
             Prefab("stone_stair", Box(2, 1, 2), "stonestair"),

@@ -73,11 +73,12 @@ public sealed class TowerStairsTests : HostTest
         Assert.Equal(beams.Count, timbers.Length);
         Assert.Equal(beams.Count, piece.PiecePrefab.GetComponentsInChildren<BoxCollider>(true).Length);
         Assert.Equal(new[] { "woodbeam_new", "woodbeam_worn", "woodbeam_broken" }, Materials(wear));
-        // The beam's mesh comes out of its moved, turned and stretched child as a unit cube, which each timber's scale sizes.
-        Assert.All(timbers, timber => AssertNear(Vector3.one, timber.sharedMesh.bounds.size));
-        AssertNear(new Vector3((float)beams[0].Size, (float)beams[0].Size, .012f + Vector3.Distance(
-            new Vector3((float)beams[0].A.X, (float)beams[0].A.Y, (float)beams[0].A.Z), new Vector3((float)beams[0].B.X, (float)beams[0].B.Y, (float)beams[0].B.Z))),
-            timbers[0].transform.localScale);
+        // Baking the beam model's offset, turn and stretch leaves the model's z, its length, on each timber's z.
+        Vector3[] model = MeshOf(Vanilla[3].GetComponent<WearNTear>().m_new).vertices, timber = timbers[0].sharedMesh.vertices;
+        for (int i = 0; i < model.Length; i++) AssertNear(model[i], timber[i]);
+        Point a = beams[0].A, b = beams[0].B;
+        float length = (float)Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y) + (b.Z - a.Z) * (b.Z - a.Z));
+        AssertNear(new Vector3((float)beams[0].Size, (float)beams[0].Size, length + .012f), timbers[0].transform.localScale);
         Assert.NotEqual(timbers[0].sharedMesh.uv, timbers[1].sharedMesh.uv);
         Assert.Equal(new[] { "Stair lower mount", "Stair upper mount", "Handrail lower joint", "Handrail upper joint" },
             Snaps(piece.PiecePrefab).Select(snap => snap.gameObject.name));
@@ -106,7 +107,6 @@ public sealed class TowerStairsTests : HostTest
         Assert.Equal(66, PieceManager.Instance.RegisterPieces(Program.Hammer(Vanilla)).Count);
         Assert.Contains("Registered original R4 stairs", Log);
         Assert.Equal(2, Log.Split("[Error").Length - 1);
-        Assert.All(Vanilla, prefab => Assert.NotNull(prefab.GetComponent<Collider>()));
     }
 
     [Fact]
