@@ -122,20 +122,22 @@ public static class Program
         return mesh;
     }
 
+    /// <summary>The prefab's snap points: its children tagged "snappoint".</summary>
+    public static IEnumerable<Transform> Snaps(GameObject prefab) =>
+        Enumerable.Range(0, prefab.transform.childCount).Select(prefab.transform.GetChild).Where(child => child.gameObject.tag == "snappoint");
+
     /// <summary>name | display name | enabled | table, category, station | requirements | vertices | colliders | snap points | icon</summary>
     static string Describe(CustomPiece piece)
     {
         GameObject prefab = piece.PiecePrefab;
         PieceConfig config = piece.PieceConfig;
         Sprite icon = prefab.GetComponent<Piece>().m_icon;
-        IEnumerable<Transform> snaps = Enumerable.Range(0, prefab.transform.childCount).Select(prefab.transform.GetChild)
-            .Where(child => child.gameObject.tag == "snappoint");
         return string.Join(" | ", prefab.name, config.Name, config.Enabled ? "enabled" : "disabled",
             $"{config.PieceTable}, {config.Category}, {config.CraftingStation}",
             string.Join(", ", config.Requirements.Select(requirement => $"{requirement.Amount} {requirement.Item}")),
             prefab.GetComponent<WearNTear>().m_new.GetComponentsInChildren<MeshFilter>(true).Sum(filter => filter.sharedMesh.vertices.Length) + " vertices",
             prefab.GetComponentsInChildren<Collider>(true).Length + " colliders",
-            string.Join(", ", snaps.Select(snap => FormattableString.Invariant(
+            string.Join(", ", Snaps(prefab).Select(snap => FormattableString.Invariant(
                 $"{snap.gameObject.name} ({snap.localPosition.x:0.###}, {snap.localPosition.y:0.###}, {snap.localPosition.z:0.###})"))),
             icon ? $"icon {icon.rect.width} x {icon.rect.height}" : "no icon");
     }

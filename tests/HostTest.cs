@@ -52,9 +52,6 @@ public abstract class HostTest : IDisposable
     protected static string[] Materials(WearNTear wear) =>
         new[] { wear.m_new, wear.m_worn, wear.m_broken }.Select(state => state.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.name).ToArray();
 
-    protected static Transform[] Snaps(GameObject prefab) =>
-        Enumerable.Range(0, prefab.transform.childCount).Select(prefab.transform.GetChild).Where(child => child.gameObject.tag == "snappoint").ToArray();
-
     protected static void AssertNear(Vector3 expected, Vector3 actual)
     {
         Assert.Equal(expected.x, actual.x, 4);

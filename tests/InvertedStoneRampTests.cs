@@ -35,7 +35,7 @@ public sealed class InvertedStoneRampTests : HostTest
         Assert.Equal(new[] { .5f }, HeightsAt(mesh, v => v.x == -1));
         Assert.Equal(new[] { "stonestair_new", "stonestair_worn", "stonestair_broken" }, Materials(wear));
         Assert.Equal(from x in new[] { -1f, 1f } from y in new[] { -.5f, .5f } from z in new[] { -.5f, .5f } select new Vector3(x, y, z),
-            Snaps(ramp.PiecePrefab).Select(snap => snap.localPosition));
+            Program.Snaps(ramp.PiecePrefab).Select(snap => snap.localPosition));
         AssertConfigAndCollider(ramp);
         Assert.Contains(ramp.PiecePrefab, Hammer.m_pieces);
     }
@@ -52,7 +52,7 @@ public sealed class InvertedStoneRampTests : HostTest
         Assert.Equal(new[] { .5f }, HeightsAt(mesh, v => v.z == 1));
         Assert.Equal(new[] { "stonewall_new", "stonewall_worn", "stonewall_broken" }, Materials(wear));
         Assert.Equal(from x in new[] { -.5f, .5f } from p in new[] { (-.5f, -1f), (.5f, -1f), (.5f, 1f), (0f, 0f) } select new Vector3(x, p.Item1, p.Item2),
-            Snaps(ramp.PiecePrefab).Select(snap => snap.localPosition));
+            Program.Snaps(ramp.PiecePrefab).Select(snap => snap.localPosition));
         AssertConfigAndCollider(ramp);
         Assert.Contains(ramp.PiecePrefab, Hammer.m_pieces);
     }

@@ -43,7 +43,7 @@ public sealed class TowerStairsTests : HostTest
             Assert.Equal(Enumerable.Range(0, 24), cell.sharedMesh.triangles.Distinct().OrderBy(i => i));
         });
         Assert.Equal(new[] { "Start wall", "End wall", "Start outer", "End outer", "Start centre", "End centre" },
-            Snaps(stair).Select(snap => snap.gameObject.name));
+            Program.Snaps(stair).Select(snap => snap.gameObject.name));
         PieceConfig config = PieceManager.Instance.GetPiece(stair.name).PieceConfig;
         RequirementConfig requirement = Assert.Single(config.Requirements);
         Assert.Equal(("Stone", 8, "piece_stonecutter", "Hammer"), (requirement.Item, requirement.Amount, config.CraftingStation, config.PieceTable));
@@ -81,7 +81,7 @@ public sealed class TowerStairsTests : HostTest
         AssertNear(new Vector3((float)beams[0].Size, (float)beams[0].Size, length + .012f), timbers[0].transform.localScale);
         Assert.NotEqual(timbers[0].sharedMesh.uv, timbers[1].sharedMesh.uv);
         Assert.Equal(new[] { "Stair lower mount", "Stair upper mount", "Handrail lower joint", "Handrail upper joint" },
-            Snaps(piece.PiecePrefab).Select(snap => snap.gameObject.name));
+            Program.Snaps(piece.PiecePrefab).Select(snap => snap.gameObject.name));
         RequirementConfig requirement = Assert.Single(piece.PieceConfig.Requirements);
         Assert.Equal(("Wood", 4, "piece_workbench"), (requirement.Item, requirement.Amount, piece.PieceConfig.CraftingStation));
     }
