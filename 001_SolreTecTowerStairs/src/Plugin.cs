@@ -323,7 +323,7 @@ namespace SolreTec.TowerStairs
                 // Mount snaps use the same Edge calls as the stair's snap points, so a rail lands
                 // on the stair corners. Joint snaps sit at the handrail path ends.
                 Snap(p,"Stair lower mount",layout.Edge(0,open,0,direction));Snap(p,"Stair upper mount",layout.Edge(1,open,layout.Rise,direction));
-                Snap(p,"Handrail lower joint",RailGeometry.Path(layout,direction,open,curved,0,1));Snap(p,"Handrail upper joint",RailGeometry.Path(layout,direction,open,curved,1,1));
+                Snap(p,"Handrail lower joint",RailGeometry.Path(layout,direction,open,curved,0,RailGeometry.Height));Snap(p,"Handrail upper joint",RailGeometry.Path(layout,direction,open,curved,1,RailGeometry.Height));
                 // Only curved rails are enabled. "Inner Edge" is the open edge when the layout is
                 // inside, and the wall edge otherwise.
                 PieceConfig config=new PieceConfig{Enabled=curved,

@@ -239,16 +239,16 @@ namespace SolreTec.TowerStairs
         {
             var beams = new List<RailBeam>();
             int n = curved ? 12 : 1;
-            foreach (double height in new[] { .45, 1.0 })
+            foreach (double height in new[] { .45, Height })
             {
                 // The starting offsets differ per rail height, so the two rails do not show the
                 // same texture region.
-                double u = height == 1 ? .613 : .217;
+                double u = height == Height ? .613 : .217;
                 for (int i = 0; i < n; i++)
                 {
                     var a = Path(l, dir, free, curved, i / (double)n, height);
                     var b = Path(l, dir, free, curved, (i + 1) / (double)n, height);
-                    beams.Add(new RailBeam(a, b, height == 1 ? .2 : .14, u));
+                    beams.Add(new RailBeam(a, b, height == Height ? .2 : .14, u));
                     // The texture start accumulates segment length so the texture runs on across
                     // the 12 curved chords.
                     u += Math.Sqrt(Math.Pow(b.X - a.X, 2) + Math.Pow(b.Y - a.Y, 2) + Math.Pow(b.Z - a.Z, 2));
@@ -266,7 +266,7 @@ namespace SolreTec.TowerStairs
                 // keeps a t that lands on a step boundary from rounding up into the next step.
                 // Example: Steps 8 and t = 0.25 give 0.25 - 0.05 = 0.2.
                 double z = t == 0 ? 0 : Math.Ceiling(t * l.Steps - 1e-8) * l.Rise / l.Steps - .05;
-                beams.Add(new RailBeam(l.Edge(t, free, z, dir), Path(l, dir, free, curved, t, 1), .18, .131 + i * .371));
+                beams.Add(new RailBeam(l.Edge(t, free, z, dir), Path(l, dir, free, curved, t, Height), .18, .131 + i * .371));
             }
             return beams;
         }
