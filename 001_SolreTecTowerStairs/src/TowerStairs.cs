@@ -102,7 +102,7 @@ namespace SolreTec.TowerStairs
         public bool Inside, Legacy, SmoothWalking;
         public static StairLayout[] All()
         {
-            var layouts = new List<StairLayout> { new StairLayout { Id = "r4_outer", Label = "R4", Legacy = true, Rise = 1, Angle = Math.PI / 8 } };
+            var layouts = new List<StairLayout> { new StairLayout { Id = "r4_outer", Label = "R4", Legacy = true, Rise = StairGeometry.Rise, Angle = StairGeometry.Angle } };
             foreach (bool pole1 in new[] { true, false })
             foreach (bool inside in new[] { false, true })
                 layouts.Add(new StairLayout { Id = (pole1 ? "pole1_turn2_" : "pole2_turn1_") + (inside ? "inside" : "outside"),
