@@ -358,9 +358,9 @@ namespace SolreTec.TowerStairs
                     GameObject stair=pieces.Find(x=>x.name=="oct_tower_stairs_"+layout.Id+finish+"_"+dir);
                     if(stair)order.Add(stair);
                 }
-                foreach(bool edge in new[]{true,false})
+                foreach(bool inner in new[]{true,false})
                 {
-                    bool free=edge==layout.Inside;
+                    bool free=inner==layout.Inside;
                     GameObject rail=pieces.Find(x=>x.name=="oct_tower_rail_"+layout.Id+"_curved"+(free?"_open":"_wall")+"_"+dir);
                     if(rail)order.Add(rail);
                 }

@@ -149,8 +149,8 @@ namespace SolreTec.TowerStairs
             // bisector, so neighbouring pieces meet without a gap. Example: Width 2 and π/4 give
             // 0.828, so the outer free edge runs from -0.828 to 2.828. An inside edge shrinks to
             // 0.828..1.172 instead.
-            double Offset = offset * Math.Tan(Angle / 2);
-            return new Point(direction * (-Offset + t * (Length + 2 * Offset)), y, offset);
+            double mitre = offset * Math.Tan(Angle / 2);
+            return new Point(direction * (-mitre + t * (Length + 2 * mitre)), y, offset);
         }
 
         public StairGeometry Build(int direction, bool walkingCollision = false)
@@ -158,7 +158,7 @@ namespace SolreTec.TowerStairs
             if (Legacy) return StairGeometry.Build(direction);
             if (direction != 1 && direction != -1)
                 throw new ArgumentException("Invalid direction");
-            // At this width an inside free edge has zero or negative length (Length + 2·Offset ≤
+            // At this width an inside free edge has zero or negative length (Length + 2·mitre ≤
             // 0). For Length 2 and π/4 the limit is 2.414.
             if (Inside && Width >= Length / (2 * Math.Tan(Angle / 2)))
                 throw new ArgumentException("Stairs reach circle centre");
@@ -258,15 +258,15 @@ namespace SolreTec.TowerStairs
             double d = Math.Sqrt(Math.Pow(hi.X - lo.X, 2) + Math.Pow(hi.Z - lo.Z, 2));
             // Posts are spaced at most 0.75 apart along the horizontal chord, with at least one
             // interval, and both ends are included. Example: 3.657 gives 5 intervals and 6 posts.
-            int posts = Math.Max(1, (int)Math.Ceiling(d / .75));
-            for (int i = 0; i <= posts; i++)
+            int intervals = Math.Max(1, (int)Math.Ceiling(d / .75));
+            for (int i = 0; i <= intervals; i++)
             {
-                double t = i / (double)posts;
+                double t = i / (double)intervals;
                 // A post's foot sits 0.05 below the top of the tread that contains it. The 1e-8
                 // keeps a t that lands on a step boundary from rounding up into the next step.
                 // Example: Steps 8 and t = 0.25 give 0.25 - 0.05 = 0.2.
-                double z = t == 0 ? 0 : Math.Ceiling(t * l.Steps - 1e-8) * l.Rise / l.Steps - .05;
-                beams.Add(new RailBeam(l.Edge(t, free, z, dir), Path(l, dir, free, curved, t, Height), .18, .131 + i * .371));
+                double foot = t == 0 ? 0 : Math.Ceiling(t * l.Steps - 1e-8) * l.Rise / l.Steps - .05;
+                beams.Add(new RailBeam(l.Edge(t, free, foot, dir), Path(l, dir, free, curved, t, Height), .18, .131 + i * .371));
             }
             return beams;
         }
