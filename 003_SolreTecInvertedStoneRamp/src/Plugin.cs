@@ -102,23 +102,23 @@ namespace SolreTec.InvertedStoneRamp
             // Six corners of a wedge with its long edge on x (-1..1); the flat top is y = .5 and
             // the slope runs from (-1,-.5) up to (1,.5). The swizzle below turns it so the length
             // lies along z.
-            Vector3[] d = { new Vector3(-1, -.5f, -.5f), new Vector3(-1, .5f, -.5f), new Vector3(1, .5f, -.5f), new Vector3(-1, -.5f, .5f), new Vector3(-1, .5f, .5f), new Vector3(1, .5f, .5f) };
+            Vector3[] points = { new Vector3(-1, -.5f, -.5f), new Vector3(-1, .5f, -.5f), new Vector3(1, .5f, -.5f), new Vector3(-1, -.5f, .5f), new Vector3(-1, .5f, .5f), new Vector3(1, .5f, .5f) };
             // Eight triangles: two end caps, then the back face, top and slope as two triangles
             // each.
-            int[] tris = { 0, 1, 2, 3, 5, 4, 0, 3, 4, 0, 4, 1, 1, 4, 5, 1, 5, 2, 0, 2, 5, 0, 5, 3 };
+            int[] source = { 0, 1, 2, 3, 5, 4, 0, 3, 4, 0, 4, 1, 1, 4, 5, 1, 5, 2, 0, 2, 5, 0, 5, 3 };
             // One vertex per triangle index, with no sharing, so RecalculateNormals gives flat
             // faces and hard edges.
-            Vector3[] v = new Vector3[tris.Length]; Vector2[] u = new Vector2[tris.Length]; Color[] col = new Color[tris.Length]; int[] idx = new int[tris.Length];
-            for (int i = 0; i < tris.Length; i++)
+            Vector3[] vertices = new Vector3[source.Length]; Vector2[] uv = new Vector2[source.Length]; Color[] colors = new Color[source.Length]; int[] indices = new int[source.Length];
+            for (int i = 0; i < source.Length; i++)
             {
-                Vector3 p = d[tris[i]];
+                Vector3 p = points[source[i]];
                 // End caps and the slope take u from x, the back and top take it from z. For
-                // example, d[2] on the first cap gives a = .45 and b = .225, so uv = (.475, .25).
-                // All UVs stay within .025..475 by .025..25.
-                float a = i < 6 || i >= 12 ? (p.x + 1) * .225f : (p.z + .5f) * .45f, b = i < 12 ? (p.y + .5f) * .225f : (p.z + .5f) * .225f;
-                u[i] = new Vector2(.025f + a, .025f + b); v[i] = new Vector3(-p.z, p.y, p.x); col[i] = Color.white; idx[i] = i;
+                // example, points[2] on the first cap gives u = .45 and v = .225, so uv = (.475, .25).
+                // All UVs stay within .025-.475 by .025-.25.
+                float u = i < 6 || i >= 12 ? (p.x + 1) * .225f : (p.z + .5f) * .45f, v = i < 12 ? (p.y + .5f) * .225f : (p.z + .5f) * .225f;
+                uv[i] = new Vector2(.025f + u, .025f + v); vertices[i] = new Vector3(-p.z, p.y, p.x); colors[i] = Color.white; indices[i] = i;
             }
-            Mesh mesh = new Mesh { name = "OCT_InvertedStoneWedge", vertices = v, triangles = idx, uv = u, colors = col };
+            Mesh mesh = new Mesh { name = "OCT_InvertedStoneWedge", vertices = vertices, triangles = indices, uv = uv, colors = colors };
             mesh.RecalculateNormals(); mesh.RecalculateTangents(); mesh.RecalculateBounds(); return mesh;
         }
 
@@ -129,14 +129,14 @@ namespace SolreTec.InvertedStoneRamp
             if (!ramp || iconRendered || SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
             try
             {
-                using (Stream s = typeof(Plugin).Assembly.GetManifestResourceStream("inverted-ramp-icon.png"))
-                using (MemoryStream m = new MemoryStream())
+                using (Stream input = typeof(Plugin).Assembly.GetManifestResourceStream("inverted-ramp-icon.png"))
+                using (MemoryStream bytes = new MemoryStream())
                 {
-                    if (s == null) throw new InvalidOperationException("Inverted wedge icon missing.");
-                    s.CopyTo(m);
-                    Texture2D t = AssetUtils.LoadImage(m.ToArray());
-                    t.filterMode = FilterMode.Bilinear;
-                    ramp.GetComponent<Piece>().m_icon = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(.5f, .5f));
+                    if (input == null) throw new InvalidOperationException("Inverted wedge icon missing.");
+                    input.CopyTo(bytes);
+                    Texture2D icon = AssetUtils.LoadImage(bytes.ToArray());
+                    icon.filterMode = FilterMode.Bilinear;
+                    ramp.GetComponent<Piece>().m_icon = Sprite.Create(icon, new Rect(0, 0, icon.width, icon.height), new Vector2(.5f, .5f));
                 }
                 iconRendered = true;
             }
