@@ -1,11 +1,5 @@
-using BepInEx;
-using Jotunn;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace SolreTec.TowerStairs
 {
@@ -52,7 +46,7 @@ namespace SolreTec.TowerStairs
                 Vertices.Add(v);
                 double u = flat ? Math.Abs(v.X) : faceZ ? v.Z + 0.5 : Math.Abs(v.X);
                 // Adding Thickness maps the lowest underside (y = -Thickness) to 0.
-                double w = flat ? v.Z + 0.5 : v.Y + StairGeometry.Thickness;
+                double w = flat ? v.Z + 0.5 : v.Y + Thickness;
                 UVs.Add(new Point(0.025 + u * 0.25, 0.025 + w * 0.125, 0));
             }
             Triangles.AddRange(new[] { i, i + 1, i + 2, i, i + 2, i + 3 });

@@ -151,13 +151,12 @@ public sealed class Plugin : BaseUnityPlugin {
         // The Null device type means there is no graphics device, so nothing can be rendered. The
         // icon is rendered at most once.
         if (!ramp || iconRendered ||
-            SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return;
+            SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
         try {
-            RenderManager manager = RenderManager.Instance;
             RenderManager.RenderRequest request = new RenderManager.RenderRequest(ramp);
             request.Width = 128; request.Height = 128;
             request.Rotation = RenderManager.IsometricRotation; request.UseCache = false;
-            Sprite sprite = manager.Render(request);
+            Sprite sprite = RenderManager.Instance.Render(request);
             if (!sprite) throw new System.InvalidOperationException("Wedge thumbnail renderer returned no sprite.");
             ramp.GetComponent<Piece>().m_icon = sprite;
             iconRendered = true;
