@@ -34,12 +34,12 @@ namespace SolreTec.InvertedStoneRamp
             {
                 GameObject source = PrefabManager.Instance.GetPrefab(SourceName);
                 if (!source) throw new InvalidOperationException("Vanilla stone wall unavailable.");
-                WearNTear sourcePiece = source.GetComponent<WearNTear>();
+                WearNTear sourceState = source.GetComponent<WearNTear>();
                 // Materials are read from the source, because the clone's children are destroyed
                 // below. Worn and broken fall back to the new stone material.
-                Material stone = StoneMaterial(sourcePiece.m_new, null);
+                Material stone = StoneMaterial(sourceState.m_new, null);
                 if (!stone) throw new InvalidOperationException("Vanilla stone material unavailable.");
-                Material worn = StoneMaterial(sourcePiece.m_worn, stone), broken = StoneMaterial(sourcePiece.m_broken, stone);
+                Material worn = StoneMaterial(sourceState.m_worn, stone), broken = StoneMaterial(sourceState.m_broken, stone);
                 GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(PrefabName, source);
                 // Goes backwards because each destroy shifts the remaining child indices.
                 // DestroyImmediate makes the wall's parts disappear before the new ones are added.
@@ -51,15 +51,15 @@ namespace SolreTec.InvertedStoneRamp
                 prefab.transform.localRotation = Quaternion.identity;
                 prefab.transform.localScale = Vector3.one;
                 Mesh mesh = CreateWedge();
-                WearNTear piece = prefab.GetComponent<WearNTear>();
-                piece.m_new = Visual(prefab, "new", mesh, stone);
-                piece.m_worn = Visual(prefab, "worn", mesh, worn);
-                piece.m_broken = Visual(prefab, "broken", mesh, broken);
-                piece.m_worn.SetActive(false);
-                piece.m_broken.SetActive(false);
-                piece.m_fragmentRoots = new[] { piece.m_new };
+                WearNTear state = prefab.GetComponent<WearNTear>();
+                state.m_new = Visual(prefab, "new", mesh, stone);
+                state.m_worn = Visual(prefab, "worn", mesh, worn);
+                state.m_broken = Visual(prefab, "broken", mesh, broken);
+                state.m_worn.SetActive(false);
+                state.m_broken.SetActive(false);
+                state.m_fragmentRoots = new[] { state.m_new };
                 // The mesh spans ±.5 in x and y and ±1 in z, so this centre is the origin.
-                piece.m_comOffset = mesh.bounds.center;
+                state.m_comOffset = mesh.bounds.center;
                 MeshCollider collider = prefab.AddComponent<MeshCollider>();
                 // The wedge is convex, so its convex hull is its exact shape.
                 collider.sharedMesh = mesh; collider.convex = true;
